@@ -1,0 +1,137 @@
+using System;
+using System.Windows.Data;
+using System.Windows.Markup;
+
+
+namespace calbelor.common
+{
+
+    /// <summary>
+    /// コントロールの高さ変換クラス
+    /// </summary>
+    [ValueConversion(sourceType: typeof(double), targetType: typeof(double))]
+    public sealed class MedicalHeightLayoutPercentageConverter: MarkupExtension, IValueConverter
+    {
+        // クラスをシングルトン化する
+        private static MedicalHeightLayoutPercentageConverter _instance;
+
+
+        public override object ProvideValue(IServiceProvider serviceProvider)
+        {
+            return _instance ?? (_instance = new MedicalHeightLayoutPercentageConverter());
+        }
+
+
+        #region IValueConverter メンバ
+
+        /// <summary>
+        /// The parameter is a percentage of the value and defaults to 100. For example, 1080 with
+        /// 60 gives 648.
+        /// </summary>
+        public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
+        {
+            var (wk_value, height) = ParseParam(value, parameter);
+            var ret = wk_value * (height / 100.0);
+            if (ret > 0)
+            {
+                // Any positive result under 538 is raised to 538, so the control never becomes
+                // shorter than that even on a small window.
+                if (ret < 538)
+                {
+                    ret = 538; // X-13など、他の解像度による対策
+                }
+                return ret;
+            }
+            else
+            {
+                // A zero or negative result becomes 0.01 and not 0.
+                return 0.01;
+            }
+        }
+
+        public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
+        {
+            // This divides by the percentage without the 538 floor, so it reverses Convert only
+            // when no clamp took place. A percentage of 0 gives infinity.
+            var (wk_value, height) = ParseParam(value, parameter);
+            var ret = wk_value / (height / 100.0);
+            if (ret > 0)
+            {
+                return ret;
+            }
+            else
+            {
+                return 0.01;
+            }
+        }
+
+        /// <summary>
+        /// It returns (value, percentage). Numbers are widened, other input is parsed, unparsable
+        /// value text gives 0 and an unparsable parameter gives 100.
+        /// </summary>
+        private (double, double) ParseParam(object value, object parameter)
+        {
+            double wk_value = 0;
+            if (value is double)
+            {
+                var value_ = (double)value;
+                wk_value = value_;
+            }
+            else if (value is int)
+            {
+                var value_ = (int)value;
+                wk_value = value_;
+            }
+            else if (value is long)
+            {
+                var value_ = (long)value;
+                wk_value = value_;
+            }
+            else if (value is float)
+            {
+                var value_ = (float)value;
+                wk_value = value_;
+            }
+            else
+            {
+                if (double.TryParse(value.ToString(), out double wk_x))
+                {
+                    wk_value = wk_x;
+                }
+            }
+
+            double height = 100;
+            if (parameter is double)
+            {
+                var value_ = (double)parameter;
+                height = value_;
+            }
+            else if (parameter is int)
+            {
+                var value_ = (int)parameter;
+                height = value_;
+            }
+            else if (parameter is long)
+            {
+                var value_ = (long)parameter;
+                height = value_;
+            }
+            else if (parameter is float)
+            {
+                var value_ = (float)parameter;
+                height = value_;
+            }
+            else
+            {
+                // A null parameter throws here on ToString instead of keeping the default of 100.
+                if (double.TryParse(parameter.ToString(), out double wk_x))
+                {
+                    height = wk_x;
+                }
+            }
+
+            return (wk_value, height);
+        }
+        #endregion
+    }
+}
