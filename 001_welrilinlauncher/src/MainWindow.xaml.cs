@@ -75,13 +75,13 @@ namespace welrilin.launcher
             {
                 //check proxy
                 var c = welrilin.common.services.NetworkSettingService.CheckAndConfigureProxyAuth(this.config.UpdateUrl);
-                switch (c)
+                switch (c.Status)
                 {
-                    case welrilin.common.services.NetworkSettingService.CheckProxyStatus.ERROR_PROXY:
+                    case welrilin.common.services.NetworkSettingService.CheckProxyStatus.NETWORK_ERROR:
                         MessageBox.Show("サーバへ接続できませんでした。ネットワーク接続を確認して下さい。\nアプリケーションを終了します。\n", MSGBOX_TITLE, MessageBoxButton.OK, MessageBoxImage.Error);
                         System.Environment.Exit(255);
                         break;
-                    case welrilin.common.services.NetworkSettingService.CheckProxyStatus.PROXY_AUTH_NEEDED:
+                    case welrilin.common.services.NetworkSettingService.CheckProxyStatus.PROXY_AUTH_ERROR:
                         MessageBox.Show("プロキシ認証が必要です。設定用プログラムを起動します。", MSGBOX_TITLE, MessageBoxButton.OK, MessageBoxImage.Error);
                         welrilin.common.services.NetworkSettingService.StartUpNetworkSettingApp();
                         System.Environment.Exit(255);

@@ -60,7 +60,7 @@ namespace welrilin.launcher.Services
         public void LogFatal(Exception e, string Message = "例外(致命的)", [CallerMemberName] string callerMemberName = "", [CallerFilePath] string callerFilePath = "", [CallerLineNumber] int callerFileLine = 0)
         {
             action?.Invoke(new { level = "LogFatal", Message, Exception = e.ToString(), callerMemberName, callerFilePath, callerFileLine }.ToJSONString());
-            logger.LogError(e, Message, callerMemberName, callerFilePath, callerFileLine);
+            logger.LogFatal(e, Message, callerMemberName, callerFilePath, callerFileLine);
         }
         /// <summary>
         /// インフォメーションを追加

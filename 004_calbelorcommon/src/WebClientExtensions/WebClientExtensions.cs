@@ -41,7 +41,11 @@ namespace calbelor.common.WebClientExtensions
             // SendData高速化のための設定
             ServicePointManager.UseNagleAlgorithm = true;
             // きちんとDNS問い合わせするようにする
-            ServicePointManager.EnableDnsRoundRobin = true;
+            // (Monoではこの設定が未実装で例外になるため飛ばす)
+            if (Type.GetType("Mono.Runtime") == null)
+            {
+                ServicePointManager.EnableDnsRoundRobin = true;
+            }
             // DNS情報をバックグラウンドで3秒毎に再取得する   
             ServicePointManager.DnsRefreshTimeout = 3000;
             // TCPのKEEP-ALIVE設定(定数不明なので固定)
@@ -84,7 +88,7 @@ namespace calbelor.common.WebClientExtensions
         }
 
         // WebException処理
-        public static HttpStatusCode? GetErrorStatus(WebException ew)
+        public static HttpStatusCode? GetErrorStatus(this WebException ew)
         {
             var hwr = ew.Response as HttpWebResponse;
             if ( hwr != null )
@@ -95,7 +99,7 @@ namespace calbelor.common.WebClientExtensions
         }
 
         public static string GetErrorResponseAsString(
-          WebException ew)
+          this WebException ew)
         {
             var hwr = ew.Response as HttpWebResponse;
             if ( hwr != null )
