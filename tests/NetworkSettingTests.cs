@@ -118,7 +118,7 @@ namespace welrilin.tests
 
             Assert.Equal(Status.NETWORK_ERROR, result.Status);
             Assert.False(NetworkSettingService.GetCurrentProxyConfig().IsForceEnabled);
-            Assert.NotEqual(new Uri($"http://127.0.0.1:{proxyPort}/"), WebRequest.DefaultWebProxy?.GetProxy(target));
+            Assert.NotEqual(new Uri($"http://127.0.0.1:{proxyPort}/"), WebRequest.DefaultWebProxy?.GetProxy(new Uri("http://update.example/")));
         }
     }
 }
