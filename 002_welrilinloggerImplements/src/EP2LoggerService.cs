@@ -295,37 +295,8 @@ namespace welrilin.logger.Implements
 			[CallerFilePath] string callerFilePath = "",
 			[CallerLineNumber] int callerFileLine = 0)
 		{
-			// メッセージの後に呼び出し元のメソッド名・ファイル名・行数を表示する
-			var callsite = this.GetCodePosStr(isAgencyLogin, callerMemberName, callerFilePath, callerFileLine);
 			var msg = this.GetShortenStr(message, this.MaxDebugMessageLength);
-			var timestamp = this.GetTime();
-
-			var log_entry = new LogBufferRow
-			{
-				HallId = hallId,
-				UserId = userId,
-				TimeStamp = timestamp,
-				LogLevel = LOGLEVEL_DEBUG,
-				Callsite = callsite,
-				Message = msg,
-				Exception = "",
-			};
-			try
-			{
-				this.LogBufferLock.EnterWriteLock();
-				try
-				{
-					this.LogBuffer.Add(log_entry);
-				}
-				finally
-				{
-					this.LogBufferLock.ExitWriteLock();
-				}
-			}
-			catch (Exception e)
-			{
-				this.InternalLog("ロガーの初期化に失敗しました " + e.ToString());
-			}
+			this.LogEvent(isAgencyLogin, userId, hallId, EP2LoggerService.LOGLEVEL_DEBUG, msg, callerMemberName, callerFilePath, callerFileLine);
 		}
 
 		/// <param name="isAgencyLogin">ログアウト後の7秒未満は代理ログインの痕跡を消す操作なのでtrueにする</param>
