@@ -19,7 +19,8 @@ namespace LoggerExample
                 return 2;
             }
             // the logger reports what it does to the trace output
-            Trace.Listeners.Add(new ConsoleTraceListener());
+            var listener = new ConsoleTraceListener();
+            Trace.Listeners.Add(listener);
             Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(args[0])));
 
             var userId = int.Parse(args[2]);
@@ -29,6 +30,8 @@ namespace LoggerExample
                 logger.LogInfo(false, userId, null, message);
             }
             logger.SyncLogsAsync(false, userId, null).Wait();
+            // the logger's finalizer still traces at exit, when the console is already closed
+            Trace.Listeners.Remove(listener);
             return 0;
         }
     }
