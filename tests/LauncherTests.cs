@@ -75,7 +75,7 @@ namespace welrilin.tests
             dir.Dispose();
         }
 
-        private const string Script = "#!/bin/sh\necho \"$@\" > \"$(dirname \"$0\")/args.txt\"\nsleep 5\n";
+        private const string Script = "#!/bin/sh\nprintf '%s\\n' \"$@\" > \"$(dirname \"$0\")/args.txt\"\nsleep 5\n";
 
         private static byte[] Zip(params string[] nameAndText)
         {
@@ -136,9 +136,9 @@ namespace welrilin.tests
             Directory.CreateDirectory(Bin("0.9", "sub"));
             File.WriteAllText(Bin("0.9", "sub", "old.dll"), "old");
 
-            await service.LaunchAsync("1.0.1", new[] { "-a", "b" });
+            await service.LaunchAsync("1.0.1", new[] { "-a", "my file.txt" });
 
-            Assert.Equal("-a b", File.ReadAllText(Bin("1.0.1", "args.txt")).Trim());
+            Assert.Equal(new[] { "-a", "my file.txt" }, File.ReadAllLines(Bin("1.0.1", "args.txt")));
             Assert.False(Directory.Exists(Bin("0.9")));
             Assert.True(Directory.Exists(Bin("1.0.1")));
         }

@@ -52,12 +52,14 @@ namespace welrilin.tests
         {
             JObject posted = null;
             var status = 200;
+            var delay = 0;
             using (var dir = new TempDir())
             using (var server = new TestServer(ctx =>
             {
                 var form = HttpUtility.ParseQueryString(TestServer.ReadBody(ctx));
                 Assert.Equal("on", form["compression"]);
                 posted = JObject.Parse(Decompress(form["log"]));
+                System.Threading.Thread.Sleep(delay);
                 TestServer.Write(ctx, "", status);
             }))
             {
@@ -88,6 +90,16 @@ namespace welrilin.tests
                 var rows = LogDb.Rows(dir["log.db3"], 3);
                 Assert.Null(rows.Single(r => r[1] == "again")[4]);
                 Assert.Contains("HTTP 500", rows.Single(r => r[0] == "Warn")[1]);
+
+                // a second call while a slow post is still under way sends nothing
+                status = 200;
+                delay = 1500;
+                var slow = log.SyncLogsAsync(false, 7, 3);
+                while (server.Requests < 3) await Task.Delay(10);
+                await log.SyncLogsAsync(false, 7, 3);
+                await slow;
+                Assert.Equal(3, server.Requests);
+                Assert.All(LogDb.Rows(dir["log.db3"], 3), r => Assert.NotNull(r[4]));
             }
         }
     }

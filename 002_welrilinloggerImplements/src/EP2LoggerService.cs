@@ -536,7 +536,8 @@ namespace welrilin.logger.Implements
 				if (DateTime.Now < this.SYNC_SUPRESS_UNTIL) // 前回送信できなかった場合はしばらく試行を控える。
 					return;
 
-				await this.sem_sendlog.WaitAsync(SEM_TIMEOUT_MILLIS).ConfigureAwait(false);
+				if (!await this.sem_sendlog.WaitAsync(SEM_TIMEOUT_MILLIS).ConfigureAwait(false))
+					return; // 以前のログ送信がまだ終わっていないので今回は送らない
 				var NotSyncLogCount = 0;
 				var NowDateStr = this.GetTime();
 

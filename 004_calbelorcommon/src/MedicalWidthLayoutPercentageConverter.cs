@@ -65,8 +65,8 @@ namespace calbelor.common
         }
 
         /// <summary>
-        /// It returns (value, percentage). Unparsable value text gives 0 and an unparsable
-        /// parameter gives 100.
+        /// It returns (value, percentage). A null or unparsable value gives 0 and a null or
+        /// unparsable parameter gives 100.
         /// </summary>
         private (double, double) ParseParam(object value, object parameter)
         {
@@ -93,7 +93,7 @@ namespace calbelor.common
             }
             else
             {
-                if (double.TryParse(value.ToString(), out double wk_x))
+                if (double.TryParse(value?.ToString(), out double wk_x))
                 {
                     wk_value = wk_x;
                 }
@@ -122,8 +122,7 @@ namespace calbelor.common
             }
             else
             {
-                // A null parameter throws here on ToString instead of keeping the default of 100.
-                if (double.TryParse(parameter.ToString(), out double wk_x))
+                if (double.TryParse(parameter?.ToString(), out double wk_x))
                 {
                     height = wk_x;
                 }

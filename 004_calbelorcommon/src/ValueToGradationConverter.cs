@@ -34,15 +34,14 @@ namespace calbelor.common
             {
                 return null;
             }
-            // At 30 or above the brush is a fixed colour, and that colour is reddish even though
-            // smaller positive values shade blue.
+            // At 30 or above (-30 or below) the brush stays at the deepest shade that 30 reaches.
             if ((double)value >= 30)
             {
-                return new SolidColorBrush(System.Windows.Media.Color.FromArgb(0xFF, 0xFF, 0x64, 0x64));
+                return new SolidColorBrush(System.Windows.Media.Color.FromArgb(0xFF, 0x64, 0x64, 0xFF));
             }
             if ((double)value <= -30)
             {
-                return new SolidColorBrush(System.Windows.Media.Color.FromArgb(0xFF, 0x64, 0x64, 0xFF));
+                return new SolidColorBrush(System.Windows.Media.Color.FromArgb(0xFF, 0xFF, 0x64, 0x64));
             }
 
             var posi_value = Math.Abs((double)value);

@@ -31,14 +31,14 @@ namespace calbelor.common
             {
                 return null;
             }
-            // At 5 or above the brush is pure red, while smaller positive values shade blue.
+            // At 5 or above the brush is pure blue, and at -5 or below pure red.
             if ((double)value >= 5)
             {
-                return new SolidColorBrush(System.Windows.Media.Color.FromArgb(0xFF, 0xFF, 0x00, 0x00));
+                return new SolidColorBrush(System.Windows.Media.Color.FromArgb(0xFF, 0x00, 0x00, 0xFF));
             }
             if ((double)value <= -5)
             {
-                return new SolidColorBrush(System.Windows.Media.Color.FromArgb(0xFF, 0x00, 0x00, 0xFF));
+                return new SolidColorBrush(System.Windows.Media.Color.FromArgb(0xFF, 0xFF, 0x00, 0x00));
             }
 
             var posi_value = Math.Abs((double)value);

@@ -2,6 +2,7 @@ using welrilin.launcher.Dtos;
 using System;
 using System.IO;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using System.Diagnostics;
@@ -213,7 +214,7 @@ namespace welrilin.launcher.Services
             }
 
             string path = Path.Combine(Config.BinDir, current_ver, Config.BinName);
-            var arg = args == null || args.Length == 0 ? null : string.Join(" ", args);
+            var arg = args == null || args.Length == 0 ? null : string.Join(" ", args.Select(QuoteArgument));
 
             logger.LogInfo($"launch: path={path} args={arg}");
 
@@ -246,6 +247,20 @@ namespace welrilin.launcher.Services
                 //指定時間経過したが存在しているならば、問題なし
                 await Task.Run(() => RemoveVersion(new List<string> { current_ver })).ConfigureAwait(false);
             }
+        }
+
+        /// <summary>
+        /// 空白や引用符を含む引数を、起動先で一つの引数として受け取れるように引用符で囲む
+        /// </summary>
+        private static string QuoteArgument(string a)
+        {
+            if (a.Length > 0 && a.IndexOfAny(new[] { ' ', '\t', '"' }) < 0)
+            {
+                return a;
+            }
+            //引用符の前のバックスラッシュと末尾のバックスラッシュは二重にし、引用符はエスケープする
+            var escaped = Regex.Replace(a, @"(\\*)""", @"$1$1\""");
+            return "\"" + Regex.Replace(escaped, @"(\\+)$", "$1$1") + "\"";
         }
 
         /// <summary>

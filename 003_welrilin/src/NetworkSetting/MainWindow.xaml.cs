@@ -68,6 +68,7 @@ namespace welrilin.NetworkSetting
                 var confirm = MessageBox.Show("アドレスが設定されていません。インターネットオプションのプロキシ設定を使用しますか？", "", MessageBoxButton.YesNo, MessageBoxImage.Question);
                 if (confirm != MessageBoxResult.Yes)
                 {
+                    client.Dispose();
                     return;
                 }
                 client.Proxy = WebRequest.GetSystemWebProxy();
@@ -88,6 +89,10 @@ namespace welrilin.NetworkSetting
             catch (WebException)
             {
                 MessageBox.Show("サーバに接続できませんでした。", "失敗", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
+            finally
+            {
+                client.Dispose();
             }
         }
 

@@ -72,23 +72,25 @@ namespace calbelor.common.EnumeratorExtensions
             // eq_null decides whether two null sequences count as equal.
             if (first == null && second == null) { return eq_null; }
             if (first == null || second == null) { return false; }
-            var e1 = first.AsEnumerable().GetEnumerator();
-            var e2 = second.AsEnumerable().GetEnumerator();
-            var comparer = EqualityComparer<T>.Default;
-            while (e1.MoveNext())
+            using (var e1 = first.AsEnumerable().GetEnumerator())
+            using (var e2 = second.AsEnumerable().GetEnumerator())
             {
-                // first being longer shows up here as e2 running out.
-                if (!(e2.MoveNext() && comparer.Equals(e1.Current, e2.Current)))
+                var comparer = EqualityComparer<T>.Default;
+                while (e1.MoveNext())
+                {
+                    // first being longer shows up here as e2 running out.
+                    if (!(e2.MoveNext() && comparer.Equals(e1.Current, e2.Current)))
+                    {
+                        return false;
+                    }
+                }
+                // Catches second being longer than first.
+                if (e2.MoveNext())
                 {
                     return false;
                 }
+                return true;
             }
-            // Catches second being longer than first.
-            if (e2.MoveNext())
-            {
-                return false;
-            }
-            return true;
         }
 
         public static bool EqualsNullable<T>(this T first, T second)
