@@ -45,15 +45,15 @@ namespace calbelor.common
                 }
             }
 
-            var height = 0.0;
+            var factor = 0.0;
             // If the parameter does not parse, the factor is 0, so the result falls through to
             // 0.01. A null parameter throws on ToString.
             if (double.TryParse(parameter.ToString(), out double x))
             {
-                height = x;
+                factor = x;
             }
 
-            var ret = wk_value * height;
+            var ret = wk_value * factor;
             if (ret > 0)
             {
                 return ret;

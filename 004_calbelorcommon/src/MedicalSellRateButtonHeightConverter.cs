@@ -69,23 +69,19 @@ namespace calbelor.common
             double height = 0;
             if (value is double)
             {
-                var wk_value = (double)value;
-                height = wk_value;
+                height = (double)value;
             }
             else if (value is int)
             {
-                var wk_value = (int)value;
-                height = wk_value;
+                height = (int)value;
             }
             else if (value is long)
             {
-                var wk_value = (long)value;
-                height = wk_value;
+                height = (long)value;
             }
             else if (value is float)
             {
-                var wk_value = (float)value;
-                height = wk_value;
+                height = (float)value;
             }
             else
             {
@@ -108,23 +104,19 @@ namespace calbelor.common
             double? min = null;
             if (value is double)
             {
-                var wk_value = (double)value;
-                min = wk_value;
+                min = (double)value;
             }
             else if (value is int)
             {
-                var wk_value = (int)value;
-                min = wk_value;
+                min = (int)value;
             }
             else if (value is long)
             {
-                var wk_value = (long)value;
-                min = wk_value;
+                min = (long)value;
             }
             else if (value is float)
             {
-                var wk_value = (float)value;
-                min = wk_value;
+                min = (float)value;
             }
             else if (double.TryParse(value.ToString(), out double x))
             {

@@ -30,8 +30,8 @@ namespace calbelor.common
         /// </summary>
         public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
         {
-            var (wk_value, height) = ParseParam(value, parameter);
-            var ret = wk_value * (height / 100.0);
+            var (wk_value, percentage) = ParseParam(value, parameter);
+            var ret = wk_value * (percentage / 100.0);
             if (ret > 0)
             {
                 // Any positive result under 1047 is raised to 1047, which sets the minimum width.
@@ -52,8 +52,8 @@ namespace calbelor.common
         {
             // This divides by the percentage without the 1047 floor, so it reverses Convert only
             // when no clamp took place. A percentage of 0 gives infinity.
-            var (wk_value, height) = ParseParam(value, parameter);
-            var ret = wk_value / (height / 100.0);
+            var (wk_value, percentage) = ParseParam(value, parameter);
+            var ret = wk_value / (percentage / 100.0);
             if (ret > 0)
             {
                 return ret;
@@ -73,23 +73,19 @@ namespace calbelor.common
             double wk_value = 0;
             if (value is double)
             {
-                var value_ = (double)value;
-                wk_value = value_;
+                wk_value = (double)value;
             }
             else if (value is int)
             {
-                var value_ = (int)value;
-                wk_value = value_;
+                wk_value = (int)value;
             }
             else if (value is long)
             {
-                var value_ = (long)value;
-                wk_value = value_;
+                wk_value = (long)value;
             }
             else if (value is float)
             {
-                var value_ = (float)value;
-                wk_value = value_;
+                wk_value = (float)value;
             }
             else
             {
@@ -99,36 +95,32 @@ namespace calbelor.common
                 }
             }
 
-            double height = 100;
+            double percentage = 100;
             if (parameter is double)
             {
-                var value_ = (double)parameter;
-                height = value_;
+                percentage = (double)parameter;
             }
             else if (parameter is int)
             {
-                var value_ = (int)parameter;
-                height = value_;
+                percentage = (int)parameter;
             }
             else if (parameter is long)
             {
-                var value_ = (long)parameter;
-                height = value_;
+                percentage = (long)parameter;
             }
             else if (parameter is float)
             {
-                var value_ = (float)parameter;
-                height = value_;
+                percentage = (float)parameter;
             }
             else
             {
                 if (double.TryParse(parameter?.ToString(), out double wk_x))
                 {
-                    height = wk_x;
+                    percentage = wk_x;
                 }
             }
 
-            return (wk_value, height);
+            return (wk_value, percentage);
         }
         #endregion
     }
