@@ -94,18 +94,18 @@ namespace calbelor.common
                     }
                 }
                 // t1だけで比較して、t2をupd対象にする
-                var ddd = dups_t1.Where(x => x.Value > 1)
+                var upd_keys = dups_t1.Where(x => x.Value > 1)
                                 .ToDictionary(k => k.Key, v => 1);
 
-                foreach ( T1 dup_t1 in ddd.Keys )
+                foreach ( T1 dup_t1 in upd_keys.Keys )
                 {
                     T2 t2 = __tmp_to.First(x => x.Item1.Equals(dup_t1)).Item2;
                     __tmp_upd.Add(new Tuple<T1,T2>(dup_t1,t2));
                 }
 
                 // insert/delete対象から漂わせる
-                __tmp_from = __tmp_from.Where(x => !ddd.ContainsKey(x.Item1)).ToList();
-                __tmp_to = __tmp_to.Where(x => !ddd.ContainsKey(x.Item1)).ToList();
+                __tmp_from = __tmp_from.Where(x => !upd_keys.ContainsKey(x.Item1)).ToList();
+                __tmp_to = __tmp_to.Where(x => !upd_keys.ContainsKey(x.Item1)).ToList();
             }
 
             __from = __tmp_from;

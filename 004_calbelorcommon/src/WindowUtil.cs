@@ -7,37 +7,37 @@ namespace calbelor.common
     public static class WindowUtil
     {
         // single Window utility - KEY単位で1つしかウインドウを持たないようにする
-        private struct WK
+        private struct WindowKey
         {
             public Type Type { get; set; }
             public string Key { get; set; }
-            public WK(Type type,string key)
+            public WindowKey(Type type,string key)
             {
                 this.Type = type;
                 this.Key = key;
             }
         }
-        private static Dictionary<WK, Window> singlewins = new Dictionary<WK, Window>();
+        private static Dictionary<WindowKey, Window> singlewins = new Dictionary<WindowKey, Window>();
 
         public static Window GetSingleWindow(Type windowclass,string windowkey,Func<Window> creator,bool replace)
         {
-            WK wk = new WK(windowclass, windowkey);
+            WindowKey key = new WindowKey(windowclass, windowkey);
             Window win;
             // 既存のウィンドウを消して作りなおし
             if (   replace
-                && singlewins.TryGetValue(wk,out win) )
+                && singlewins.TryGetValue(key,out win) )
             {
                 win.Close();
             }
-            if (singlewins.TryGetValue(wk, out win))
+            if (singlewins.TryGetValue(key, out win))
             {
                 return win;
             }
             win = creator();
-            singlewins.Add(wk, win);
+            singlewins.Add(key, win);
             win.Closed += (s,e)=> 
             {
-                singlewins.Remove(wk);
+                singlewins.Remove(key);
             };
 
             return win;

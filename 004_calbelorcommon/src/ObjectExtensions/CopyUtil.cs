@@ -82,9 +82,9 @@ namespace calbelor.common.ObjectExtensions
                 }
                 using (var sr = new StreamReader(ms, calbelor.common.StringExtensions.UsefulEncoding.UTF8, false, 16384))
                 {
-                    using (JsonReader bson = new JsonTextReader(sr))
+                    using (JsonReader jsonReader = new JsonTextReader(sr))
                     {
-                        copy = js.Deserialize<T>(bson);
+                        copy = js.Deserialize<T>(jsonReader);
                     }
                 }
             }
@@ -120,9 +120,9 @@ namespace calbelor.common.ObjectExtensions
             var js = JsonSerializer.Create();
             // Disposing the JSON reader also closes the passed stream by default, so it cannot be
             // reused after this call.
-            using (JsonReader bson = new JsonTextReader(stream))
+            using (JsonReader jsonReader = new JsonTextReader(stream))
             {
-                return js.Deserialize<T>(bson);
+                return js.Deserialize<T>(jsonReader);
             }
         }
     }
