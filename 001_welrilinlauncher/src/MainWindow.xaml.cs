@@ -46,7 +46,7 @@ namespace welrilin.launcher
                         LaunchConfig.RELEASE_TYPE,
                         LaunchConfig.U_VERSION
                         );
-            logger = new welrilin.launcher.Services.MyLoggerTapService(logger_base, new Action<string>(msg => { lock (logs) logs.Add(new Tuple<DateTime, string>(DateTime.Now, msg)); }));
+            logger = new welrilin.launcher.Services.MyLoggerTapService(logger_base, msg => { lock (logs) logs.Add(new Tuple<DateTime, string>(DateTime.Now, msg)); });
 
             //http service
             http_service = new Services.MyHttpGetService(logger);

@@ -546,7 +546,7 @@ namespace welrilin.logger.Implements
 					this.Flush();
 					List<TLog> Rows = new List<TLog>();
 
-					if ((userId == null) || ((int)userId < 1))
+					if ((userId == null) || (userId < 1))
 					{
 						this.InternalLog("未ログインのためログ同期しません");
 						return;

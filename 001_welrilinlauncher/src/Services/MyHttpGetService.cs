@@ -80,9 +80,8 @@ namespace welrilin.launcher.Services
 
         private readonly Func<Exception, bool> HandleWebExceptionFunc = ex =>
         {
-            if (ex is WebException)
+            if (ex is WebException wex)
             {
-                var wex = (WebException)ex;
                 switch (wex.Status)
                 {
                     case WebExceptionStatus.ProtocolError:
@@ -152,9 +151,8 @@ namespace welrilin.launcher.Services
         /// <param name="t"></param>
         public void OnRetryAsyncFunc(Exception ex, TimeSpan t)
         {
-            if (ex is WebException)
+            if (ex is WebException wex)
             {
-                var wex = (WebException)ex;
                 switch (wex.Status)
                 {
                     case WebExceptionStatus.RequestCanceled: //リトライ見込み無しなのでWarnで出す

@@ -46,7 +46,7 @@ namespace calbelor.common.EnumeratorExtensions
             var sortedList = from number in source orderby number select number;
 
             // For 4 items index is 2, averaged with index 1; for 5 items index 2 is the middle.
-            int itemIndex = Convert.ToInt32(sortedList.Count() / 2);
+            int itemIndex = sortedList.Count() / 2;
 
             if (sortedList.Count() % 2 == 0)
             {

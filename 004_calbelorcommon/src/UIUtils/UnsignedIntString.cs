@@ -234,7 +234,7 @@ namespace calbelor.common.UIUtils
             {
                 __Content = null;
             }
-            else  if (0 <= (int?)from)
+            else  if (0 <= from)
             {
                 __Content = from;
             }
